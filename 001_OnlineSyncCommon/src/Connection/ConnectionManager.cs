@@ -75,18 +75,18 @@ namespace OnlineSyncCommon.Connection
 
                     // The direct casts throw InvalidCastException if an argument does not also
                     // implement ISyncConnection.
-                    _connectionManager._connections[(int)Client.MELRETIX] = (ISyncConnection)melretixConnection;
-                    _connectionManager._clientNames[(int)Client.MELRETIX] = melretixName;
+                    _connectionManager._connections[(int)Client.ClientMelretix] = (ISyncConnection)melretixConnection;
+                    _connectionManager._clientNames[(int)Client.ClientMelretix] = melretixName;
 
-                    _connectionManager._connections[(int)Client.DALTETEC] = (ISyncConnection)daltetecOnlineConnection;
-                    _connectionManager._clientNames[(int)Client.DALTETEC] = daltetecName;
+                    _connectionManager._connections[(int)Client.ClientDaltetec] = (ISyncConnection)daltetecOnlineConnection;
+                    _connectionManager._clientNames[(int)Client.ClientDaltetec] = daltetecName;
 
                     _log.Debug(string.Format("Number of clients: {0}", NumClients));
                     // Every client starts Inactive until AttemptConnection records a result.
                     for(var i = 0; i < NumClients; i++)
                     {
                         _log.Info(string.Format("Client: ({0}) {1}", i, _connectionManager._clientNames[i]));
-                        _connectionManager._status[i] = (int)ClientStatus.Inactive;
+                        _connectionManager._status[i] = (int)ConnectionStatus.InvalidData;
                     }
                 }
 
@@ -109,7 +109,7 @@ namespace OnlineSyncCommon.Connection
 
         public bool IsConnected(int client)
         {
-            return _status[client] == (int) ClientStatus.Connected;
+            return _status[client] == (int) ConnectionStatus.Succeeded;
         }
 
         public bool HasValidConnectionSettings(int client)
@@ -128,12 +128,12 @@ namespace OnlineSyncCommon.Connection
         /// </summary>
         public DaltetecOnlineConnection GetDaltetecOnlineConnection()
         {
-            return (DaltetecOnlineConnection) GetConnection((int) Client.DALTETEC);
+            return (DaltetecOnlineConnection) GetConnection((int) Client.ClientDaltetec);
         }
 
         public MelretixConnection GetMelretixConnection()
         {
-            return (MelretixConnection) GetConnection((int) Client.MELRETIX);
+            return (MelretixConnection) GetConnection((int) Client.ClientMelretix);
         }
 
 
@@ -149,7 +149,7 @@ namespace OnlineSyncCommon.Connection
             if(!connection.HasValidConnectionSettings())
             {
                 _log.Warn("Has invalid Connection Settings");
-                return (int) ClientStatus.Inactive;
+                return (int) ConnectionStatus.InvalidData;
             }
 
             _log.Info("Has Valid Connection Settings");
@@ -208,13 +208,13 @@ namespace OnlineSyncCommon.Connection
         {
             _log.Info("MelretixSyncFrom");
 
-            if(_status[(int) Client.DALTETEC] != (int) ClientStatus.Connected)
+            if(_status[(int) Client.ClientDaltetec] != (int) ConnectionStatus.Succeeded)
             {
                 _log.Warn("MelretixSyncFrom ClientDALTETEC not connected");
                 return;
             }
 
-            if(_status[(int) Client.MELRETIX] != (int) ClientStatus.Connected)
+            if(_status[(int) Client.ClientMelretix] != (int) ConnectionStatus.Succeeded)
             {
                 _log.Warn("MelretixSyncFrom ClientMelretix not connected");
                 return;
@@ -229,14 +229,14 @@ namespace OnlineSyncCommon.Connection
                 _log.Info("Add Budget Code");
                 _messages.AddSection("Budget codes:");
                 n++;
-                dataOptions = _connections[(int) Client.MELRETIX].GetOptions((int) Service.MELRETIX_BUDGET_CODE);
-                exportData = _connections[(int) Client.MELRETIX].ReadData((int) Service.MELRETIX_BUDGET_CODE, dataOptions);
-                _connections[(int) Client.DALTETEC].WriteData((int) Service.MELRETIX_BUDGET_CODE, exportData, dataOptions);
+                dataOptions = _connections[(int) Client.ClientMelretix].GetOptions((int) DataType.BudgetCodes);
+                exportData = _connections[(int) Client.ClientMelretix].ReadData((int) DataType.BudgetCodes, dataOptions);
+                _connections[(int) Client.ClientDaltetec].WriteData((int) DataType.BudgetCodes, exportData, dataOptions);
 
                 // Budget code groups go under the same setting, straight after the codes.
-                dataOptions = _connections[(int) Client.MELRETIX].GetOptions((int) Service.MELRETIX_BUDGET_CODE_GROUP);
-                exportData = _connections[(int) Client.MELRETIX].ReadData((int) Service.MELRETIX_BUDGET_CODE_GROUP, dataOptions);
-                _connections[(int) Client.DALTETEC].WriteData((int) Service.MELRETIX_BUDGET_CODE_GROUP, exportData, dataOptions);
+                dataOptions = _connections[(int) Client.ClientMelretix].GetOptions((int) DataType.UnMappableCodes);
+                exportData = _connections[(int) Client.ClientMelretix].ReadData((int) DataType.UnMappableCodes, dataOptions);
+                _connections[(int) Client.ClientDaltetec].WriteData((int) DataType.UnMappableCodes, exportData, dataOptions);
             }
 
             if(_settingsWrapper.Get<bool>("MELRETIX2DALTETEC_costctr"))
@@ -244,15 +244,15 @@ namespace OnlineSyncCommon.Connection
                 _log.Info("Add Cost Centres");
                 _messages.AddSection("Cost centres:");
                 n++;
-                dataOptions = _connections[(int) Client.MELRETIX].GetOptions((int) Service.MELRETIX_COST_CENTRE);
-                exportData = _connections[(int) Client.MELRETIX].ReadData((int) Service.MELRETIX_COST_CENTRE, dataOptions);
-                _connections[(int) Client.DALTETEC].WriteData((int) Service.MELRETIX_COST_CENTRE, exportData, dataOptions);
+                dataOptions = _connections[(int) Client.ClientMelretix].GetOptions((int) DataType.CostCentres);
+                exportData = _connections[(int) Client.ClientMelretix].ReadData((int) DataType.CostCentres, dataOptions);
+                _connections[(int) Client.ClientDaltetec].WriteData((int) DataType.CostCentres, exportData, dataOptions);
             }
 
             if(_settingsWrapper.Get<bool>("MELRETIX2DALTETEC_bmon"))
             {
                 _log.Debug("Melretix2DaltetecBMon");
-                dataOptions = _connections[(int) Client.MELRETIX].GetOptions((int) Service.MELRETIX_BUDGET_MONITOR);
+                dataOptions = _connections[(int) Client.ClientMelretix].GetOptions((int) DataType.BudgetMonitor);
                 n++;
 
                 // Without a date option nothing is read or written for the monitor, only a
@@ -278,8 +278,8 @@ namespace OnlineSyncCommon.Connection
                             // carries no target_school_id, and each child overwrites both keys
                             // before its own read.
                             dataOptions["budget_code_filter"] = GetDaltetecOnlineConnection().DefaultSchool.budget_code_filter;
-                            exportData = _connections[(int) Client.MELRETIX].ReadData((int) Service.MELRETIX_BUDGET_MONITOR, dataOptions);
-                            _connections[(int) Client.DALTETEC].WriteData((int) Service.MELRETIX_BUDGET_MONITOR, exportData, dataOptions);
+                            exportData = _connections[(int) Client.ClientMelretix].ReadData((int) DataType.BudgetMonitor, dataOptions);
+                            _connections[(int) Client.ClientDaltetec].WriteData((int) DataType.BudgetMonitor, exportData, dataOptions);
                         }
 
                         foreach(var school in GetDaltetecOnlineConnection().ChildSchools)
@@ -295,8 +295,8 @@ namespace OnlineSyncCommon.Connection
 
                             dataOptions["budget_code_filter"] = school.budget_code_filter;
                             dataOptions["target_school_id"] = school.Id.ToString();
-                            exportData = _connections[(int) Client.MELRETIX].ReadData((int) Service.MELRETIX_BUDGET_MONITOR, dataOptions);
-                            _connections[(int) Client.DALTETEC].WriteData((int) Service.MELRETIX_BUDGET_MONITOR, exportData, dataOptions);
+                            exportData = _connections[(int) Client.ClientMelretix].ReadData((int) DataType.BudgetMonitor, dataOptions);
+                            _connections[(int) Client.ClientDaltetec].WriteData((int) DataType.BudgetMonitor, exportData, dataOptions);
                         }
                     }
                     else
@@ -307,8 +307,8 @@ namespace OnlineSyncCommon.Connection
                         {
                             dataOptions["budget_code_filter"] = GetDaltetecOnlineConnection().GetSchool(false).budget_code_filter;
                         }
-                        exportData = _connections[(int) Client.MELRETIX].ReadData((int) Service.MELRETIX_BUDGET_MONITOR, dataOptions);
-                        _connections[(int) Client.DALTETEC].WriteData((int) Service.MELRETIX_BUDGET_MONITOR, exportData, dataOptions);
+                        exportData = _connections[(int) Client.ClientMelretix].ReadData((int) DataType.BudgetMonitor, dataOptions);
+                        _connections[(int) Client.ClientDaltetec].WriteData((int) DataType.BudgetMonitor, exportData, dataOptions);
                     }
                 }
             }
@@ -329,13 +329,13 @@ namespace OnlineSyncCommon.Connection
         {
             _log.Info("MelretixSyncTo");
 
-            if(_status[(int) Client.DALTETEC] != (int) ClientStatus.Connected)
+            if(_status[(int) Client.ClientDaltetec] != (int) ConnectionStatus.Succeeded)
             {
                 _log.Warn("MelretixSyncTo ClientDALTETEC Not Connected");
                 return;
             }
 
-            if(_status[(int) Client.MELRETIX] != (int) ClientStatus.Connected)
+            if(_status[(int) Client.ClientMelretix] != (int) ConnectionStatus.Succeeded)
             {
                 _log.Warn("MelretixSyncTo ClientMelretix Not Connected");
                 return;
@@ -348,9 +348,9 @@ namespace OnlineSyncCommon.Connection
                 _log.Info("Budget entries");
                 _messages.AddSection("Budget entries:");
                 n++;
-                Dictionary<string, string> dataOptions = _connections[(int) Client.MELRETIX].GetOptions((int) Service.MELRETIX_BUDGET_ENTRY);
-                string exportData = _connections[(int) Client.DALTETEC].ReadData((int) Service.MELRETIX_BUDGET_ENTRY, dataOptions);
-                _connections[(int) Client.MELRETIX].WriteData((int) Service.MELRETIX_BUDGET_ENTRY, exportData, dataOptions);
+                Dictionary<string, string> dataOptions = _connections[(int) Client.ClientMelretix].GetOptions((int) DataType.BudgetEntry);
+                string exportData = _connections[(int) Client.ClientDaltetec].ReadData((int) DataType.BudgetEntry, dataOptions);
+                _connections[(int) Client.ClientMelretix].WriteData((int) DataType.BudgetEntry, exportData, dataOptions);
             }
 
             if(n > 0)
