@@ -398,6 +398,20 @@ namespace JalleRix
             _viewManager.StatusMessage = _viewManager.VersionString;
         }
 
+        private void Daltetec2MelretixClick(object sender, RoutedEventArgs e)
+        {
+            var worker = StartProgress();
+            worker.DoWork += _connectionManager.GetManager(_melretixConnection, _daltetecOnlineConnection).MelretixSyncTo;
+            worker.RunWorkerAsync();
+        }
+
+        private void Melretix2DaltetecClick(object sender, RoutedEventArgs e)
+        {
+            var worker = StartProgress();
+            worker.DoWork += _connectionManager.GetManager(_melretixConnection, _daltetecOnlineConnection).MelretixSyncFrom;
+            worker.RunWorkerAsync();
+        }
+
         /// <summary>
         /// Keeps the newest message visible: whenever the message area grows, it scrolls to the
         /// bottom.

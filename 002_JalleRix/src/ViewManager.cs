@@ -7,7 +7,7 @@ using System.Windows.Media;
 using Unity;
 using log4net;
 using OnlineSyncCommon;
-using OnlineSyncCommon.Config;
+using OnlineSyncCommon.Enums;
 using OnlineSyncCommon.Connection;
 using OnlineSyncCommon.Utils;
 using OnlineSyncCommon.Wrappers;
@@ -289,7 +289,7 @@ namespace JalleRix
             _melretixStatus = GradientStatusUnknown;
             _melretixTooltip = $"{fBrand}: {statusMessages.StatusMessageUnknown}";
 
-            var isValid = Connections.HasValidConnectionSettings((int)MelretixConnections.PsFinancial);
+            var isValid = Connections.HasValidConnectionSettings((int)Client.ClientMelretix);
 
             // At most one of MelretixVisForMelretix and MelretixVisForDaltetec is visible, and only when the
             // settings are valid. For example, isMelretix = true and isValid = true gives Visible,
@@ -299,6 +299,18 @@ namespace JalleRix
             MelretixVisForDaltetec = !isMelretix && isValid ? Visibility.Visible : Visibility.Collapsed;
 
         }
+
+        /// <summary>
+        /// Connects in the background; clear drops the existing connections first.
+        /// </summary>
+        public void CheckConnections(bool clear = false)
+        {
+            var worker = new BackgroundWorker();
+            worker.DoWork += Connections.AttemptConnectionsAsync;
+            worker.RunWorkerCompleted += UpdateConnections;
+            worker.RunWorkerAsync(clear);
+        }
+
         /// <summary>
         /// The signature fits a BackgroundWorker completion handler. sender and e are not read; all
         /// state comes from Connections.
@@ -311,7 +323,7 @@ namespace JalleRix
             string fBrand = ConfigurationManager.AppSettings.Get("FinancialBrandName");
 
             // First set the DALTETEC status
-            if (Connections.HasStatus((int)DaltetecConnectionTypes.DaltetecOnline, (int)DaltetecStatusCodes.Bad))
+            if (Connections.HasStatus((int)Client.ClientDaltetec, (int)ConnectionStatus.Failed))
             {
                 DaltetecStatus = GradientStatusBad;
                 DaltetecTooltip = $"{bBrand}: " + StatusMessageBad;
@@ -322,7 +334,7 @@ namespace JalleRix
                 BudgetStatus = InvalidBudget;
                 BudgetBorderStatus = InvalidBudgetBorder;
             }
-            else if (Connections.HasStatus((int) DaltetecConnectionTypes.DaltetecOnline, (int) DaltetecStatusCodes.Good))
+            else if (Connections.HasStatus((int) Client.ClientDaltetec, (int) ConnectionStatus.Succeeded))
             {
                 DaltetecStatus = GradientStatusGood;
                 DaltetecTooltip = $"{bBrand}: " + _statusMessages.StatusMessageGood;
@@ -358,12 +370,12 @@ namespace JalleRix
             }
 
             // Then test the MELRETIX status
-            if (Connections.HasStatus((int)MelretixConnections.PsFinancial, (int)DaltetecStatusCodes.Bad))
+            if (Connections.HasStatus((int)Client.ClientMelretix, (int)ConnectionStatus.Failed))
             {
                 MelretixStatus = GradientStatusBad;
                 MelretixTooltip = $"{fBrand}: " + StatusMessageBad;
             }
-            else if (Connections.HasStatus((int)MelretixConnections.PsFinancial, (int)DaltetecStatusCodes.Good))
+            else if (Connections.HasStatus((int)Client.ClientMelretix, (int)ConnectionStatus.Succeeded))
             {
                 MelretixStatus = GradientStatusGood;
                 MelretixTooltip = $"{fBrand}: " + _statusMessages.StatusMessageGood;
@@ -376,7 +388,7 @@ namespace JalleRix
 
             // Visibility is recomputed on every update, so it follows the current connection
             // settings.
-            var isValid = Connections.HasValidConnectionSettings((int)MelretixConnections.PsFinancial);
+            var isValid = Connections.HasValidConnectionSettings((int)Client.ClientMelretix);
 
             MelretixVis       = isValid ? Visibility.Visible : Visibility.Collapsed;
             MelretixVisForMelretix = isMelretix && isValid ? Visibility.Visible : Visibility.Collapsed;
