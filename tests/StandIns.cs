@@ -37,6 +37,7 @@ namespace OnlineSyncCommon.Tests
         public StandIns()
         {
             Start("FinanceDb", FinancePort, $"{FinancePort} sync finance-pass \"{_databases}\" \"{Path.Combine(DataFolder, "COMPANY.sql")}\" \"{Path.Combine(DataFolder, "OTHERCO.sql")}\"");
+            Start("Planner", 443, $"\"{Path.Combine(DataFolder, "planner.json")}\"");
 
             var log = LogManager.GetLogger(typeof(StandIns));
             Messages = new ClientOnlineMessages(log);

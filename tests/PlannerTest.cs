@@ -1,0 +1,31 @@
+using OnlineSyncCommon.Enums;
+using Xunit;
+
+namespace OnlineSyncCommon.Tests
+{
+    [Collection("StandIns")]
+    public class PlannerTest
+    {
+        private readonly StandIns _standIns;
+
+        public PlannerTest(StandIns standIns)
+        {
+            _standIns = standIns;
+            _standIns.Reset();
+        }
+
+        [Fact]
+        public void SignsInWithTheStoredPasswordAndReadsSchoolAndBudget()
+        {
+            Assert.Equal((int)ConnectionStatus.Succeeded, _standIns.Daltetec.AttemptConnection(true));
+            Assert.Equal("Alder Academy", _standIns.Daltetec.GetSchool().Name);
+            Assert.Equal("Birch Primary", Assert.Single(_standIns.Daltetec.ChildSchools).Name);
+            Assert.Equal(7, _standIns.Daltetec.GetDefaultBudget().Id);
+            Assert.Equal(9, _standIns.Daltetec.GetDefaultBudget().financial_year_start);
+
+            _standIns.Settings.Set("SBSO_password", _standIns.Encrypter.EncryptString("wrong"));
+            Assert.Equal((int)ConnectionStatus.Failed, _standIns.Daltetec.AttemptConnection(true));
+            Assert.Contains(new StatusMessages().StatusMessageBad, _standIns.Messages.MessageString);
+        }
+    }
+}
