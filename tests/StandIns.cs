@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -79,6 +81,25 @@ namespace OnlineSyncCommon.Tests
                 Settings.Set(name, false);
             }
             Messages.Clear();
+        }
+
+        /// <summary>
+        /// Connects both sides afresh, as the window does after its settings change.
+        /// </summary>
+        public void Connect()
+        {
+            Connections.AttemptConnectionsAsync(null, new DoWorkEventArgs(true));
+            Messages.Clear();
+        }
+
+        /// <summary>
+        /// A reader on its own connection to the finance database, to read back what was written.
+        /// </summary>
+        public MelretixReader Reader()
+        {
+            var connection = new SqlConnection($"Server=localhost,{FinancePort};Database=COMPANY;User ID=sync;Password=finance-pass");
+            connection.Open();
+            return new MelretixReader(Messages, connection, Settings, LogManager.GetLogger(typeof(StandIns)));
         }
 
         private static string FindRoot()

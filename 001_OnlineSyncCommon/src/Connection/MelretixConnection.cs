@@ -42,8 +42,8 @@ namespace OnlineSyncCommon.Connection
         static Dictionary<string, int> _invalidYearCodes = new Dictionary<string, int>();
 
         /// <summary>
-        /// The reader and writer are created once, on the first successful connection, and keep
-        /// that SqlConnection. A later reconnect leaves them holding the old connection object.
+        /// The reader and writer are made anew on each connection attempt that has an open
+        /// SqlConnection, so after a reconnect they use the new connection.
         /// </summary>
         private MelretixReader _reader;
         private MelretixWriter _writer;
@@ -179,8 +179,8 @@ namespace OnlineSyncCommon.Connection
                 return 2;
             }
 
-            if (_reader == null) _reader = new MelretixReader(_messages, _dbRef, _settingsWrapper, _log);
-            if (_writer == null) _writer = new MelretixWriter(_messages, _dbRef, _settingsWrapper, _log);
+            _reader = new MelretixReader(_messages, _dbRef, _settingsWrapper, _log);
+            _writer = new MelretixWriter(_messages, _dbRef, _settingsWrapper, _log);
 
             //Build a year code cache
             try
@@ -649,8 +649,8 @@ namespace OnlineSyncCommon.Connection
         }
 
         /// <summary>
-        /// The key is the budget code concatenated with the cost centre, with no separator. For
-        /// example "40" + "12" and "401" + "2" both give "4012" and are merged together. Points
+        /// The key is the budget code and the cost centre with a double underscore between them, as
+        /// in MelretixReader.GetBMonEntryIndex, so "40" with "12" and "401" with "2" stay apart. Points
         /// with the same timestamp are summed, for example 100 + 50 = 150, and the other points are
         /// appended. The first entry seen is cloned, so the input list is not modified.
         /// </summary>
@@ -663,7 +663,7 @@ namespace OnlineSyncCommon.Connection
             foreach (var budgetEntry in unmerged)
             {
                 var key = budgetEntry.budget_code;
-                if (withCostCentre) key += budgetEntry.cost_centre;
+                if (withCostCentre) key += "__" + budgetEntry.cost_centre;
 
                 // merge datapoints if the entry has been encountered before
                 if (keyDict.ContainsKey(key))
