@@ -22,10 +22,24 @@ namespace OnlineSyncCommon.Tests
             Assert.Equal("Birch Primary", Assert.Single(_standIns.Daltetec.ChildSchools).Name);
             Assert.Equal(7, _standIns.Daltetec.GetDefaultBudget().Id);
             Assert.Equal(9, _standIns.Daltetec.GetDefaultBudget().financial_year_start);
+            Assert.Equal("...25-26 (approved by governors)", _standIns.Daltetec.GetDefaultBudget().GetShortName(32));
 
             _standIns.Settings.Set("SBSO_password", _standIns.Encrypter.EncryptString("wrong"));
             Assert.Equal((int)ConnectionStatus.Failed, _standIns.Daltetec.AttemptConnection(true));
             Assert.Contains(new StatusMessages().StatusMessageBad, _standIns.Messages.MessageString);
+        }
+
+        [Fact]
+        public void TheManagerRecordsEachSidesConnectionStatus()
+        {
+            _standIns.Connect();
+            Assert.True(_standIns.Connections.IsConnected((int)Client.ClientDaltetec));
+            Assert.True(_standIns.Connections.IsConnected((int)Client.ClientMelretix));
+
+            _standIns.Settings.Set("SBSO_password", _standIns.Encrypter.EncryptString("wrong"));
+            _standIns.Connect();
+            Assert.True(_standIns.Connections.HasStatus((int)Client.ClientDaltetec, (int)ConnectionStatus.Failed));
+            Assert.True(_standIns.Connections.IsConnected((int)Client.ClientMelretix));
         }
     }
 }

@@ -10,3 +10,5 @@ if [ ! -f localhost.crt ] || [ ! -f localhost.key ]; then
 fi
 cp localhost.crt /usr/local/share/ca-certificates/jallerix-planner-localhost.crt
 update-ca-certificates >/dev/null
+# The hook that updates Mono's store runs only when the list of certificates changes.
+cert-sync --quiet /etc/ssl/certs/ca-certificates.crt
