@@ -169,17 +169,21 @@ namespace OnlineSyncCommon.Tests
             {
                 budget_code = code, cost_centre = costCentre, Points = new[] { new BudgetEntryPoint { Timestamp = timestamp, Amount = amount } }
             };
-            var entries = new List<BudgetEntry> { Entry("40", "12", 1, 100), Entry("401", "2", 1, 7), Entry("40", "12", 1, 50), Entry("40", "13", 2, 5) };
+            var entries = new List<BudgetEntry>
+            {
+                Entry("40", "12", 1, 100), Entry("401", "2", 1, 7), Entry("40", "12", 1, 50),
+                Entry("40", "12", 2, 5), Entry("40", "12", 2, 1), Entry("40", "13", 1, 3)
+            };
 
             var merged = _standIns.Melretix.MergeBudgetEntries(entries);
 
             Assert.Equal(new[] { "40/12", "401/2", "40/13" }, merged.Select(e => e.budget_code + "/" + e.cost_centre));
-            Assert.Equal(150f, merged[0].Points.Single().Amount);
-            Assert.Equal(100f, entries[0].Points.Single().Amount);
+            Assert.Equal(new[] { 150f, 6f }, merged[0].Points.Select(p => p.Amount));
+            Assert.Equal(new[] { 100f, 7f, 50f, 5f, 1f, 3f }, entries.Select(e => e.Points.Single().Amount));
 
             var byCode = _standIns.Melretix.MergeBudgetEntries(entries, false);
             Assert.Equal(new[] { "40", "401" }, byCode.Select(e => e.budget_code));
-            Assert.Equal(new[] { 150f, 5f }, byCode[0].Points.Select(p => p.Amount));
+            Assert.Equal(new[] { 153f, 6f }, byCode[0].Points.Select(p => p.Amount));
         }
 
         [Fact]

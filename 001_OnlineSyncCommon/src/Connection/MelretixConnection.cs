@@ -652,7 +652,7 @@ namespace OnlineSyncCommon.Connection
         /// The key is the budget code and the cost centre with a double underscore between them, as
         /// in MelretixReader.GetBMonEntryIndex, so "40" with "12" and "401" with "2" stay apart. Points
         /// with the same timestamp are summed, for example 100 + 50 = 150, and the other points are
-        /// appended. The first entry seen is cloned, so the input list is not modified.
+        /// appended as copies. The first entry seen is cloned, so the input list is not modified.
         /// </summary>
         public List<BudgetEntry> MergeBudgetEntries(List<BudgetEntry> unmerged, bool withCostCentre = true)
         {
@@ -682,7 +682,7 @@ namespace OnlineSyncCommon.Connection
                         }
                         if (!found)
                         {
-                            merged[keyDict[key]].AddPoint(point);
+                            merged[keyDict[key]].AddPoint(new BudgetEntryPoint { Timestamp = point.Timestamp, Amount = point.Amount });
                         }
                     }
                 }
