@@ -69,7 +69,7 @@ public class Session(TcpClient client, string user, string password, string fold
                 {
                     case PreLogin: AnswerPreLogin(response); break;
                     case Login7: if (!Login(data, response)) { Send(response); return; } break;
-                    case SqlBatch: Execute(Encoding.Unicode.GetString(data, SkipHeaders(data), data.Length - SkipHeaders(data)), [], response, false); break;
+                    case SqlBatch: Execute(Encoding.Unicode.GetString(data[SkipHeaders(data)..]), [], response, false); break;
                     case Rpc: ExecuteRpc(data, response); break;
                     case TransactionManager: ManageTransaction(data, response); break;
                     case Attention: response.Done(0xFD, DoneAttention, 0, 0); break;
@@ -185,13 +185,13 @@ public class Session(TcpClient client, string user, string password, string fold
         _db = new SqliteConnection("Data Source=" + path);
         _db.Open();
 
-        r.EnvChange(1, r.BVarChar(database), r.BVarChar("master"));
+        r.EnvChange(1, Response.BVarChar(database), Response.BVarChar("master"));
         r.EnvChange(7, [(byte)Collation.Length, .. Collation], [0]);
-        r.EnvChange(4, r.BVarChar("4096"), r.BVarChar("4096"));
+        r.EnvChange(4, Response.BVarChar("4096"), Response.BVarChar("4096"));
         var ack = new Response();
         ack.Byte(1);
         ack.Bytes([0x74, 0x00, 0x00, 0x04]);
-        ack.Bytes(ack.BVarChar("FinanceDb"));
+        ack.Bytes(Response.BVarChar("FinanceDb"));
         ack.Bytes([13, 0, 0x07, 0xD0]);
         r.Token(0xAD, ack.ToArray());
         r.Done(0xFD, 0, 0, 0);
@@ -309,7 +309,7 @@ public class Session(TcpClient client, string user, string password, string fold
                         case 0x6D: meta.Bytes([0x6D, 8]); break;
                         default: meta.Bytes([0xE7, 0x40, 0x1F, .. Collation]); break;
                     }
-                    meta.Bytes(meta.BVarChar(reader.GetName(i)));
+                    meta.Bytes(Response.BVarChar(reader.GetName(i)));
                 }
                 r.Bytes([0x81, .. meta.ToArray()]);
                 while (reader.Read())
@@ -370,13 +370,13 @@ public class Session(TcpClient client, string user, string password, string fold
     private void ManageTransaction(byte[] data, Response r)
     {
         var request = BitConverter.ToUInt16(data, SkipHeaders(data));
-        var descriptor = r.BVarByte(BitConverter.GetBytes(_transactionId));
+        var descriptor = Response.BVarByte(BitConverter.GetBytes(_transactionId));
         switch (request)
         {
             case 5:
                 _transaction = _db.BeginTransaction();
                 _transactionId++;
-                r.EnvChange(8, r.BVarByte(BitConverter.GetBytes(_transactionId)), [0]);
+                r.EnvChange(8, Response.BVarByte(BitConverter.GetBytes(_transactionId)), [0]);
                 break;
             case 7:
                 _transaction?.Commit();
@@ -405,8 +405,8 @@ public class Response
     public void Bytes(byte[] bytes) => _data.Write(bytes);
     public void UShort(ushort value) => Bytes(BitConverter.GetBytes(value));
 
-    public byte[] BVarChar(string text) => [(byte)text.Length, .. Encoding.Unicode.GetBytes(text)];
-    public byte[] BVarByte(byte[] bytes) => [(byte)bytes.Length, .. bytes];
+    public static byte[] BVarChar(string text) => [(byte)text.Length, .. Encoding.Unicode.GetBytes(text)];
+    public static byte[] BVarByte(byte[] bytes) => [(byte)bytes.Length, .. bytes];
 
     public void Token(byte token, byte[] body)
     {
@@ -425,7 +425,7 @@ public class Response
         body.Byte(severity);
         body.UShort((ushort)message.Length);
         body.Bytes(Encoding.Unicode.GetBytes(message));
-        body.Bytes(body.BVarChar("FinanceDb"));
+        body.Bytes(Response.BVarChar("FinanceDb"));
         body.Byte(0);
         body.Bytes(BitConverter.GetBytes(1));
         Token(0xAA, body.ToArray());
