@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using log4net.Appender;
+using log4net.Config;
 using Newtonsoft.Json.Linq;
 using OnlineSyncCommon.Connection;
 using OnlineSyncCommon.Enums;
@@ -60,10 +62,16 @@ namespace OnlineSyncCommon.Tests
             _standIns.Settings.Set("MELRETIX2DALTETEC_bmon", true);
             _standIns.Settings.Set("MELRETIX_allocated_budget", "CURRENT");
             _standIns.Connect();
+            var log = new MemoryAppender();
+            BasicConfigurator.Configure(log);
 
             _standIns.Connections.MelretixSyncFrom(null, null);
 
-            Assert.Contains("3 budget codes saved for Alder Academy", Messages);
+            // The planner is busy for the first put. The reply to its retry clears the message
+            // list, so what the planner said is read from the log.
+            var logged = log.GetEvents().Select(e => e.RenderedMessage).ToList();
+            Assert.Contains("counting retries: 0", logged);
+            Assert.Contains("3 budget codes saved for Alder Academy", logged);
             Assert.Contains("2 unmappable codes saved for Alder Academy", Messages);
             Assert.Contains("2 cost centres saved for Alder Academy", Messages);
             // Alder Academy's filter is 4%, Birch Primary's 1%.

@@ -5,6 +5,8 @@
 // Usage: Planner <data.json>
 // The data file holds "users" (name, password), "school" (the default school) and "children"
 // (its child schools), each school with its "Entries", and "budget" (the default budget).
+// An optional "busy" count makes the first that many puts answer like a busy service, with
+// {"dataset": {"WAIT_SIGNAL": true}}, and keep nothing; later puts are handled as usual.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
@@ -14,6 +16,7 @@ var data = JsonNode.Parse(File.ReadAllText(args[0]));
 var schools = new[] { data["school"] }.Concat(data["children"]?.AsArray() ?? []).ToList();
 var tokens = new ConcurrentDictionary<string, bool>();
 var kept = new ConcurrentDictionary<string, JsonArray>();
+var busy = (int?)data["busy"] ?? 0;
 
 var builder = WebApplication.CreateSlimBuilder();
 builder.Logging.ClearProviders();
@@ -76,6 +79,7 @@ foreach (var (kind, (label, key)) in kinds)
 {
     api.MapPost($"/{kind}/put", async (HttpRequest request) =>
     {
+        if (Interlocked.Decrement(ref busy) >= 0) return Json(new JsonObject { ["dataset"] = new JsonObject { ["WAIT_SIGNAL"] = true } });
         var form = await request.ReadFormAsync();
         var rows = JsonNode.Parse(form["data"].ToString())["dataset"]?.AsArray() ?? [];
         var target = form.ContainsKey("options") ? (string)JsonNode.Parse(form["options"].ToString())?["target_school_id"] : null;

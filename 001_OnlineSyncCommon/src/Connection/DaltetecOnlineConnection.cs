@@ -429,13 +429,13 @@ namespace OnlineSyncCommon.Connection
                         _log.Debug(data);
                         _messages.DebugMessage(data);
                     }
-                    data = "data=" + HttpUtility.UrlEncode(data);
+                    var body = "data=" + HttpUtility.UrlEncode(data);
                     if (options != null)
                     {
-                        data += "&options=" + HttpUtility.UrlEncode(optionString);
+                        body += "&options=" + HttpUtility.UrlEncode(optionString);
                     }
                     var encoding = new UTF8Encoding();
-                    var bytes = encoding.GetBytes(data);
+                    var bytes = encoding.GetBytes(body);
 
                     request.ContentLength = bytes.Length;
                     var requestStream = request.GetRequestStream();
@@ -509,8 +509,6 @@ namespace OnlineSyncCommon.Connection
                         _messages.AddInfo(string.Format("counting retries: {0}", retries));
                         _messages.ShowProcessMessage(retries);
                         Thread.Sleep(5000);
-                        // Data already holds the form-encoded body at this point, so a repeated
-                        // POST encodes it a second time.
                         return JsonRequest(apiEndpoint, method, data, options, retries + 1);
                     }
                     else if (wait && retries >= 12)
