@@ -5,6 +5,7 @@ using System.Windows;
 using log4net;
 using log4net.Config;
 using Unity;
+using Velopack;
 using JalleRix.Wrappers;
 using OnlineSyncCommon;
 using OnlineSyncCommon.Connection;
@@ -33,6 +34,7 @@ namespace JalleRix
 
         protected override void OnStartup(StartupEventArgs e)
         {
+            VelopackApp.Build().Run();
             _mutex = new Mutex(true, "JalleRix-single-instance", out var createdNew);
             if (!createdNew)
             {
