@@ -24,6 +24,15 @@ namespace OnlineSyncCommon.Tests
             Assert.Equal(9, _standIns.Daltetec.GetDefaultBudget().financial_year_start);
             Assert.Equal("...25-26 (approved by governors)", _standIns.Daltetec.GetDefaultBudget().GetShortName(32));
 
+            // Nothing answers on this address: reads after sign-in give nothing, and a sign-in fails.
+            _standIns.Settings.Set("SBSO_url", "https://127.0.0.2");
+            Assert.Null(_standIns.Daltetec.GetSchool(true));
+            Assert.Null(_standIns.Daltetec.GetDefaultBudget(true));
+            Assert.Equal((int)ConnectionStatus.Failed, _standIns.Daltetec.AttemptConnection(true));
+
+            _standIns.Settings.Set("SBSO_url", "http://localhost/planner");
+            Assert.Equal((int)ConnectionStatus.Succeeded, _standIns.Daltetec.AttemptConnection(true));
+
             _standIns.Settings.Set("SBSO_password", _standIns.Encrypter.EncryptString("wrong"));
             Assert.Equal((int)ConnectionStatus.Failed, _standIns.Daltetec.AttemptConnection(true));
             Assert.Contains(new StatusMessages().StatusMessageBad, _standIns.Messages.MessageString);

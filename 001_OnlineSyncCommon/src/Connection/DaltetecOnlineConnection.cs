@@ -227,7 +227,7 @@ namespace OnlineSyncCommon.Connection
             var brandName = ConfigurationManager.AppSettings.Get("BudgetingBrandName");
             bool valid = true;
 
-            if (!url.StartsWith("https://"))
+            if (!url.StartsWith("https://") && !url.StartsWith("http://"))
             {
                 url = "https://" + url;
             }
@@ -261,10 +261,9 @@ namespace OnlineSyncCommon.Connection
             if (DefaultSchool != null) return DefaultSchool;
             School school = null;
             string json = ReadData((int)DataType.School);
-            // A failed request serializes to null, which would make dict null and the ContainsKey
-            // call throw.
+            // A failed request serializes to null, which makes dict null and leaves school null.
             IDictionary<string, object> dict = JsonConvert.DeserializeObject<IDictionary<string, object>>(json);
-            if (dict.ContainsKey("dataset"))
+            if (dict != null && dict.ContainsKey("dataset"))
             {
                 List<School> schools = JsonConvert.DeserializeObject<List<School>>(dict["dataset"].ToString());
                 if (schools.Count > 0)
@@ -281,8 +280,8 @@ namespace OnlineSyncCommon.Connection
                 }
             }
 
-            // Throws when the dataset is empty or missing, because school is still null.
-            foreach (int rep in school.Reporting)
+            // An empty or missing dataset leaves school null, and null is returned.
+            foreach (int rep in school?.Reporting ?? new int[0])
             {
                 _log.Debug(string.Format("reporting:{0}", rep));
                 _messages.DebugMessage(string.Format("reporting:{0}", rep));
@@ -305,7 +304,7 @@ namespace OnlineSyncCommon.Connection
             Budget budget = null;
             string json = ReadData((int)DataType.Budget);
             IDictionary<string, object> dict = JsonConvert.DeserializeObject<IDictionary<string, object>>(json);
-            if (dict.ContainsKey("dataset"))
+            if (dict != null && dict.ContainsKey("dataset"))
             {
                 List<Budget> budgets = JsonConvert.DeserializeObject<List<Budget>>(dict["dataset"].ToString());
                 if (budgets.Count > 0)
@@ -416,36 +415,37 @@ namespace OnlineSyncCommon.Connection
                 request.Headers.Add("X-jwt:" + _token);
             }
 
-            // The JSON is sent form-encoded as a "data" field, with "options" beside it, for
-            // example data=%7B...%7D&options=%7B...%7D.
-            if (method == "POST" || method == "AUTH")
-            {
-                request.ContentType = "application/x-www-form-urlencoded";
-                if (!string.IsNullOrEmpty(data))
-                {
-                    // Credentials are kept out of the debug log.
-                    if (method != "AUTH")
-                    {
-                        _log.Debug(data);
-                        _messages.DebugMessage(data);
-                    }
-                    var body = "data=" + HttpUtility.UrlEncode(data);
-                    if (options != null)
-                    {
-                        body += "&options=" + HttpUtility.UrlEncode(optionString);
-                    }
-                    var encoding = new UTF8Encoding();
-                    var bytes = encoding.GetBytes(body);
-
-                    request.ContentLength = bytes.Length;
-                    var requestStream = request.GetRequestStream();
-                    requestStream.Write(bytes, 0, bytes.Length);
-                    requestStream.Close();
-                }
-            }
-
             try
             {
+                // The JSON is sent form-encoded as a "data" field, with "options" beside it, for
+                // example data=%7B...%7D&options=%7B...%7D.
+                if (method == "POST" || method == "AUTH")
+                {
+                    request.ContentType = "application/x-www-form-urlencoded";
+                    if (!string.IsNullOrEmpty(data))
+                    {
+                        // Credentials are kept out of the debug log.
+                        if (method != "AUTH")
+                        {
+                            _log.Debug(data);
+                            _messages.DebugMessage(data);
+                        }
+                        var body = "data=" + HttpUtility.UrlEncode(data);
+                        if (options != null)
+                        {
+                            body += "&options=" + HttpUtility.UrlEncode(optionString);
+                        }
+                        var encoding = new UTF8Encoding();
+                        var bytes = encoding.GetBytes(body);
+
+                        request.ContentLength = bytes.Length;
+                        using (var requestStream = request.GetRequestStream())
+                        {
+                            requestStream.Write(bytes, 0, bytes.Length);
+                        }
+                    }
+                }
+
                 _log.Debug("Starting request");
                 _messages.DebugMessage("Starting request");
                 response = (HttpWebResponse)request.GetResponse();
@@ -528,7 +528,7 @@ namespace OnlineSyncCommon.Connection
             }
             catch (Exception ex)
             {
-                // Network errors, non-JSON bodies and HTTP errors raised by GetResponse all end
+                // Network errors while sending or receiving, non-JSON bodies and HTTP errors all end
                 // here and give null.
                 _messages.AddError("Response error: " + ex.Message, ex);
                 results = null;
@@ -564,7 +564,8 @@ namespace OnlineSyncCommon.Connection
 
         public bool HasReporting(int reportingType)
         {
-            // Reporting must be set, otherwise this throws.
+            // A school without a reporting list has no reporting type.
+            if (Reporting == null) return false;
             for (int n = 0; n < Reporting.GetLength(0); n++)
             {
                 if (Reporting[n] == reportingType)
