@@ -163,6 +163,12 @@ namespace OnlineSyncCommon.Tests
             Assert.Equal(new[] { "2526/05", "2526/06", "2526/07", "2526/08", "2526/09", "2526/10", "2526/11", "2526/12" }, Months(3));
             Assert.Equal("2526/01", Months(1).First());
             Assert.Equal(12, Months(1).Length);
+
+            // A financial year from January ends in December of the same year.
+            _standIns.Daltetec.GetDefaultBudget().financial_year_start = 1;
+            Assert.Equal("2526/01", Months(1).First());
+            Assert.Equal("2526/08", Months(1).Last());
+            _standIns.Daltetec.GetDefaultBudget().financial_year_start = 9;
         }
 
         private string[] Months(int range)

@@ -140,6 +140,7 @@ namespace OnlineSyncCommon.Connection
         {
             if (clear)
             {
+                _dbRef?.Close();
                 _dbRef = null;
             }
 
@@ -193,6 +194,7 @@ namespace OnlineSyncCommon.Connection
             catch (Exception ex)
             {
                 _messages.AddError(ex.Message, ex);
+                _dbRef.Close();
                 _dbRef = null;
                 return 2;
             }
@@ -423,10 +425,9 @@ namespace OnlineSyncCommon.Connection
                 // Only the "dataset" member of the JSON is used. A deserialisation error is
                 // reported and leaves the dataset empty, which then ends the write with the "No
                 // budget entries" warning.
-                var entries = JsonConvert.DeserializeObject<IDictionary<string, object>>(json);
-
                 try
                 {
+                    var entries = JsonConvert.DeserializeObject<IDictionary<string, object>>(json);
                     if (entries.ContainsKey("dataset"))
                     {
                         dataset = JsonConvert.DeserializeObject<List<BudgetEntry>>(entries["dataset"].ToString());
@@ -981,7 +982,8 @@ namespace OnlineSyncCommon.Connection
 
         private static int GetLastMonthForBudgetMonitor()
         {
-            return GetFinancialYearBoundary() - 1;
+            // A boundary of 1 ends the financial year in December.
+            return (GetFinancialYearBoundary() == 1) ? 12 : GetFinancialYearBoundary() - 1;
         }
 
         private int GetCurrentTimestampForBudgetMonitor()
