@@ -11,6 +11,7 @@ using JalleRix.Wrappers;
 using log4net;
 using OnlineSyncCommon;
 using OnlineSyncCommon.Connection;
+using OnlineSyncCommon.Enums;
 using OnlineSyncCommon.Utils;
 using Xunit;
 
@@ -71,8 +72,8 @@ namespace OnlineSyncCommon.Tests
             Settings.Set("MELRETIX_allocated_budget", "WORKING");
             Settings.Set("MELRETIX_fixed_budget", "FIXED");
             Settings.Set("MELRETIX_budget_year", 0);
-            Settings.Set("MELRETIX_clear_budget", 0);
-            Settings.Set("MELRETIX2DALTETEC_bmon_date", 3);
+            Settings.Set("MELRETIX_clear_budget", (int)ClearBudget.None);
+            Settings.Set("MELRETIX2DALTETEC_bmon_date", (int)BudgetMonitorDate.MonthProvided);
             Settings.Set("MELRETIX2DALTETEC_bmon_month", ConnectionManager.Months()[0]);
             Settings.Set("MELRETIX2DALTETEC_bmon_year", 2026);
             foreach (var name in new[] { "MELRETIX_use_parent_budget", "MELRETIX_overwrite_budgetcodes", "MELRETIX_clear_only_budgetcode_filter",

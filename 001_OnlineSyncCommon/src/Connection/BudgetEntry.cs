@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using OnlineSyncCommon.Enums;
 
 namespace OnlineSyncCommon.Connection
 {
@@ -24,12 +25,12 @@ namespace OnlineSyncCommon.Connection
 
         public bool IsIncome()
         {
-            return Type == 2;
+            return Type == (int) EntryType.Income;
         }
 
         public bool IsBroughtForward()
         {
-            return Type == 1;
+            return Type == (int) EntryType.BroughtForward;
         }
 
         /// <summary>

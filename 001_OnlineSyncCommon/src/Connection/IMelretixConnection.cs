@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using OnlineSyncCommon.Enums;
 
 
 namespace OnlineSyncCommon.Connection
@@ -40,7 +41,7 @@ namespace OnlineSyncCommon.Connection
             /// <summary>
             /// rangeType picks how many years and months are offered for the budget monitor.
             /// </summary>
-            List<string[]> GetYearsAndMonthsForBudgetMonitor(int rangeType = 2);
+            List<string[]> GetYearsAndMonthsForBudgetMonitor(int rangeType = (int) Month.FromStartOfFinancialYear);
 
             bool HasValidBudgetEntrySettings();
             bool HasValidBudgetMonitorSettings();

@@ -146,7 +146,7 @@ namespace OnlineSyncCommon.Connection
 
             if (!HasValidConnectionSettings())
             {
-                return 1;
+                return (int) ConnectionStatus.InvalidData;
             }
 
             if (_dbRef == null)
@@ -171,13 +171,13 @@ namespace OnlineSyncCommon.Connection
                     // Resetting to null here makes HasConnection report false, so the next call
                     // tries again.
                     _dbRef = null;
-                    return 2;
+                    return (int) ConnectionStatus.Failed;
                 }
             }
 
             if (_dbRef == null)
             {
-                return 2;
+                return (int) ConnectionStatus.Failed;
             }
 
             _reader = new MelretixReader(_messages, _dbRef, _settingsWrapper, _log);
@@ -196,11 +196,11 @@ namespace OnlineSyncCommon.Connection
                 _messages.AddError(ex.Message, ex);
                 _dbRef.Close();
                 _dbRef = null;
-                return 2;
+                return (int) ConnectionStatus.Failed;
             }
 
             _log.Info("Connection Succeeded");
-            return 3;
+            return (int) ConnectionStatus.Succeeded;
         }
 
         /// <summary>
@@ -221,9 +221,9 @@ namespace OnlineSyncCommon.Connection
 
             switch (dataType)
             {
-                case 1:
-                case 2:
-                case 3:
+                case (int) DataType.BudgetCodes:
+                case (int) DataType.UnMappableCodes:
+                case (int) DataType.CostCentres:
                     if (_settingsWrapper.Get<bool>("MELRETIX_overwrite_budgetcodes"))
                     {
                         result["overwrite"] = "true";
@@ -233,7 +233,7 @@ namespace OnlineSyncCommon.Connection
                         result["skip_existing"] = "true";
                     }
                     break;
-                case 4:
+                case (int) DataType.BudgetMonitor:
                     result["date"] = GetCurrentTimestampForBudgetMonitor().ToString();
                     break;
                 default:
@@ -261,16 +261,16 @@ namespace OnlineSyncCommon.Connection
 
             switch (dataType)
             {
-                case 1:
+                case (int) DataType.BudgetCodes:
                     result["dataset"] = _reader.GatherBudgetCodes(School, null);
                     break;
-                case 2:
+                case (int) DataType.UnMappableCodes:
                     result["dataset"] = _reader.GatherUnMappableCodes(School, null);
                     break;
-                case 3:
+                case (int) DataType.CostCentres:
                     result["dataset"] = _reader.GatherCostCentres(true, true);
                     break;
-                case 4:
+                case (int) DataType.BudgetMonitor:
                     result["dataset"] = GatherBudgetMonitor(options);
                     break;
                 default:
@@ -289,7 +289,7 @@ namespace OnlineSyncCommon.Connection
 
             switch (dataType)
             {
-                case 7:
+                case (int) DataType.BudgetEntry:
                     WriteBudgetEntries(json);
                     break;
                 default:
@@ -468,14 +468,14 @@ namespace OnlineSyncCommon.Connection
                 var clearBudget = _settingsWrapper.Get<int?>("MELRETIX_clear_budget");
                 // A missing setting (null) is not equal to 0, so it clears the whole budget in the
                 // same way as any other non-zero value except 1.
-                if (clearBudget != 0)
+                if (clearBudget != (int) ClearBudget.None)
                 {
                     var finBrandNameClear = ConfigurationManager.AppSettings.Get("FinancialBrandName");
 
                     var year = _settingsWrapper.Get<int?>("MELRETIX_budget_year").GetValueOrDefault();
                     var logMessage = "Clearing " + allocatedBudgetName;
                     string yearCode = null;
-                    if (_settingsWrapper.Get<int?>("MELRETIX_clear_budget") == 1)
+                    if (clearBudget == (int) ClearBudget.YearOnly)
                     {
                         // clear just one year not all of the profiled periods (periods could cross more than one year)
                         int[] boundaries = Budget.financial_year_periods[year];
@@ -800,7 +800,7 @@ namespace OnlineSyncCommon.Connection
             // Actuals use range 2, from the start of the financial year up to the selected month.
             // Budgets and commitments use range 1, the whole financial year. Amounts are summed
             // per nominal and key across the months.
-            var yearMonths = GetYearsAndMonthsForBudgetMonitor(2);
+            var yearMonths = GetYearsAndMonthsForBudgetMonitor((int) Month.FromStartOfFinancialYear);
             foreach (var ymPair in yearMonths.Select(month => _reader.GetBalanceDataForMonth(month[0], month[1])).SelectMany(m => m))
             {
                 if (!result.ContainsKey(ymPair.Key))
@@ -821,7 +821,7 @@ namespace OnlineSyncCommon.Connection
             _log.Info("GetCommitments");
             var result = new Dictionary<string, Dictionary<string, float>>();
 
-            var yearMonths = GetYearsAndMonthsForBudgetMonitor(1);
+            var yearMonths = GetYearsAndMonthsForBudgetMonitor((int) Month.FullFinancialYear);
             foreach (var month in yearMonths)
             {
                 var commitments = _reader.GetCommitmentsForMonth(month[0], month[1]);
@@ -849,7 +849,7 @@ namespace OnlineSyncCommon.Connection
             _log.Info("GetBudgetData");
             var result = new Dictionary<string, Dictionary<string, float>>();
 
-            var yearMonths = GetYearsAndMonthsForBudgetMonitor(1);
+            var yearMonths = GetYearsAndMonthsForBudgetMonitor((int) Month.FullFinancialYear);
 
             _log.Debug("GetBudgetData months...");
             _log.Debug(JsonConvert.SerializeObject(yearMonths));
@@ -918,12 +918,12 @@ namespace OnlineSyncCommon.Connection
             switch (_settingsWrapper.Get<int>("MELRETIX2DALTETEC_bmon_date"))
             {
                 // selected year
-                case 3:
+                case (int) BudgetMonitorDate.MonthProvided:
                     result = _settingsWrapper.Get<int?>("MELRETIX2DALTETEC_bmon_year").GetValueOrDefault();
                     if (!ValidYear(result)) result = year;
                     break;
                 // previous month
-                case 2:
+                case (int) BudgetMonitorDate.PreviousMonth:
                     result = year;
                     if (month == 1) result--;
                     break;
@@ -948,12 +948,12 @@ namespace OnlineSyncCommon.Connection
             switch (_settingsWrapper.Get<int>("MELRETIX2DALTETEC_bmon_date"))
             {
                 // selected month
-                case 3:
+                case (int) BudgetMonitorDate.MonthProvided:
                     result = settingsMonth;
                     if (!ValidMonth(result)) result = month;
                     break;
                 // previous month
-                case 2:
+                case (int) BudgetMonitorDate.PreviousMonth:
                     result = month - 1;
                     if (result < 1) result = 12;
                     break;
@@ -1075,7 +1075,7 @@ namespace OnlineSyncCommon.Connection
         /// range 2 covers September 2023 to March 2024. Months without a year code are left out.
         /// Each element is a pair of year code and period.
         /// </summary>
-        public List<string[]> GetYearsAndMonthsForBudgetMonitor(int rangeType = 2)
+        public List<string[]> GetYearsAndMonthsForBudgetMonitor(int rangeType = (int) Month.FromStartOfFinancialYear)
         {
             _log.Info("GetYearsAndMonthsForBudgetMonitor");
             var result = new List<string[]>();
@@ -1086,19 +1086,19 @@ namespace OnlineSyncCommon.Connection
             int lastYear, lastMonth, firstYear, firstMonth;
             switch (rangeType)
             {
-                case 1:
+                case (int) Month.FullFinancialYear:
                     lastYear = GetLastYearForBudgetMonitor(curYear, curMonth);
                     lastMonth = GetLastMonthForBudgetMonitor();
                     firstYear = GetFirstYearForBudgetMonitor(lastYear, lastMonth);
                     firstMonth = GetFirstMonthForBudgetMonitor();
                     break;
-                case 3:
+                case (int) Month.ForRestOfFinancialYear:
                     lastYear = GetLastYearForBudgetMonitor(curYear, curMonth);
                     lastMonth = GetLastMonthForBudgetMonitor();
                     firstYear = curYear;
                     firstMonth = curMonth;
                     break;
-                case 2:
+                case (int) Month.FromStartOfFinancialYear:
                 default:
                     lastYear = curYear;
                     lastMonth = curMonth;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
+using OnlineSyncCommon.Enums;
 using OnlineSyncCommon.Wrappers;
 using log4net;
 using OnlineSyncCommon.Utils;
@@ -196,7 +197,7 @@ namespace OnlineSyncCommon.Connection
                         
                         // The delete is limited to one year only when a year code is given and
                         // MELRETIX_clear_budget is 1; otherwise every year of the budget is removed.
-                        if (yearCode != null && this._settingsWrapper.Get<int?>("MELRETIX_clear_budget") == 1)
+                        if (yearCode != null && this._settingsWrapper.Get<int?>("MELRETIX_clear_budget") == (int) ClearBudget.YearOnly)
                         {
                             sql += " AND YEARCODE=@year";
                             cmd.Parameters.AddWithValue("@year", yearCode);
