@@ -120,8 +120,8 @@ namespace JalleRix
                 // These keys come from app.config. A missing IsMelretix key throws in bool.Parse,
                 // and an invalid help link throws in the Uri constructor; both are caught below,
                 // which leaves the window unbranded but still open.
-                var melretixName = ConfigurationManager.AppSettings.Get("BudgetingBrandName");
-                var daltetecName = ConfigurationManager.AppSettings.Get("FinancialBrandName");
+                var budgBrandName = ConfigurationManager.AppSettings.Get("BudgetingBrandName");
+                var finBrandName = ConfigurationManager.AppSettings.Get("FinancialBrandName");
 
                 var isMelretix = bool.Parse(ConfigurationManager.AppSettings.Get("IsMelretix"));
 
@@ -148,16 +148,16 @@ namespace JalleRix
                     MelretixSettingsMenuItem.Visibility = Visibility.Visible;
 
                     MelretixSettingsMenuItem.Icon = null;
-                    MelretixSettingsMenuItem.Header = $@" {melretixName} settings...";
+                    MelretixSettingsMenuItem.Header = $@" {budgBrandName} settings...";
                     MelretixFinancialSettingsMenuItem.Icon = null;
 
                     DaltetecLogoStatusBarImage.Visibility = Visibility.Collapsed;
                     MelretixBudgetingStatusBarLabel.Visibility = Visibility.Visible;
-                    MelretixBudgetingStatusBarLabel.Content = melretixName;
+                    MelretixBudgetingStatusBarLabel.Content = budgBrandName;
                 }
                 else
                 {
-                    Title = $@"{melretixName} Sync";
+                    Title = $@"{budgBrandName} Sync";
                     Icon = BitmapFrame.Create(new Uri(@"pack://application:,,,/JalleRix;component/daltetecLogo.ico"));
                     DaltetecPanel.Visibility = Visibility.Visible;
                     MelretixPanel.Visibility = Visibility.Collapsed;
@@ -183,11 +183,11 @@ namespace JalleRix
 
                 // These labels and button captions are set for both brands because both panels
                 // bind to the same view manager properties.
-                MelretixFinancialSettingsMenuItem.Header = $@" {daltetecName} settings...";
-                MelretixFinancialStatusBarLabel.Content = daltetecName;
+                MelretixFinancialSettingsMenuItem.Header = $@" {finBrandName} settings...";
+                MelretixFinancialStatusBarLabel.Content = finBrandName;
 
-                _viewManager.ToPsFinancialButtonLeftContent = $@"To {daltetecName}";
-                _viewManager.ToPsFinancialButtonRightContent = $@"From {daltetecName}";
+                _viewManager.ToPsFinancialButtonLeftContent = $@"To {finBrandName}";
+                _viewManager.ToPsFinancialButtonRightContent = $@"From {finBrandName}";
             }
             catch (Exception ex)
             {

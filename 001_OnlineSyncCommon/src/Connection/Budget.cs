@@ -26,7 +26,7 @@ namespace OnlineSyncCommon.Connection
         /// </summary>
         public string GetShortName(int max = 32)
         {
-            string shortName = string.Copy(Name);
+            string shortName = Name;
             if (shortName.Length > max)
             {
                 shortName = "..." + shortName.Substring(shortName.Length + 3 - max);

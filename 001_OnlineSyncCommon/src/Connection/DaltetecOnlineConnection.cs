@@ -225,7 +225,6 @@ namespace OnlineSyncCommon.Connection
             // the result is lower-cased.
             var url = _settingsWrapper.Get<string>("SBSO_url").Trim().ToLower();
             var brandName = ConfigurationManager.AppSettings.Get("BudgetingBrandName");
-            bool valid = true;
 
             if (!url.StartsWith("https://") && !url.StartsWith("http://"))
             {
@@ -234,8 +233,8 @@ namespace OnlineSyncCommon.Connection
 
             try
             {
-                var test = new Uri(url);
-                url = "https://" + test.Host;
+                var uri = new Uri(url);
+                url = "https://" + uri.Host;
             }
             catch (Exception ex)
             {

@@ -1133,7 +1133,7 @@ namespace OnlineSyncCommon.Connection
                             GetFinancialYearName(y, m),
                             GetMonthName(m)
                         };
-                        result.Add((string[])pair.Clone());
+                        result.Add(pair);
                     }
                 }
                 if (++m > 12)

@@ -392,10 +392,10 @@ namespace OnlineSyncCommon.Connection
                 "FROM M_PERIOD " +
                 "WHERE PERIOD IS NULL AND (COMPANYCODE IS NULL OR COMPANYCODE=@company)";
 
-            var da = new SqlCommand(sql.ToString(), _dbRef);
-            da.Parameters.AddWithValue("@company", this._settingsWrapper.Get<string>("MELRETIX_company").Trim());
+            var cmd = new SqlCommand(sql, _dbRef);
+            cmd.Parameters.AddWithValue("@company", this._settingsWrapper.Get<string>("MELRETIX_company").Trim());
 
-            var dataAdapter = new SqlDataAdapter(da);
+            var dataAdapter = new SqlDataAdapter(cmd);
 
             DataTable dataTable = new DataTable();
             dataAdapter.Fill(dataTable);

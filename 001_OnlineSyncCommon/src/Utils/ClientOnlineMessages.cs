@@ -18,8 +18,7 @@ namespace OnlineSyncCommon.Utils
 
         public const bool Debug = false;
 
-        readonly List<string> _messageList =
-            new List<string>(new string[] { });
+        readonly List<string> _messageList = new List<string>();
 
         public ClientOnlineMessages(ILog log)
         {
@@ -76,10 +75,8 @@ namespace OnlineSyncCommon.Utils
         {
             get
             {
-                string[] stringArray = _messageList.ToArray();
                 // An empty list gives an empty string.
-                string messageString = String.Join("\n", stringArray);
-                return messageString;
+                return String.Join("\n", _messageList);
             }
         }
 
