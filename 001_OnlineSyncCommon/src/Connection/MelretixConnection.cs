@@ -407,245 +407,243 @@ namespace OnlineSyncCommon.Connection
         public void WriteBudgetEntries(string json)
         {
             _log.Info("WriteBudgetEntries");
+            var budgBrandName = ConfigurationManager.AppSettings.Get("BudgetingBrandName");
+
+            var allocatedBudgetName = _settingsWrapper.Get<string>("MELRETIX_allocated_budget").Trim();
+            if (allocatedBudgetName == "")
             {
-                var budgBrandName = ConfigurationManager.AppSettings.Get("BudgetingBrandName");
+                _messages.AddWarn("No Working / Allocated Budget set.");
+                return;
+            }
 
-                var allocatedBudgetName = _settingsWrapper.Get<string>("MELRETIX_allocated_budget").Trim();
-                if (allocatedBudgetName == "")
+            if (!CheckBudgetNames()) return;
+            if (!CheckBudgetYear()) return;
+
+            var dataset = new List<BudgetEntry>();
+
+            // Only the "dataset" member of the JSON is used. A deserialisation error is
+            // reported and leaves the dataset empty, which then ends the write with the "No
+            // budget entries" warning.
+            try
+            {
+                var entries = JsonConvert.DeserializeObject<IDictionary<string, object>>(json);
+                if (entries.ContainsKey("dataset"))
                 {
-                    _messages.AddWarn("No Working / Allocated Budget set.");
-                    return;
+                    dataset = JsonConvert.DeserializeObject<List<BudgetEntry>>(entries["dataset"].ToString());
                 }
+            }
+            catch (Exception ex)
+            {
+                _messages.AddError(ex.Message, ex);
+            }
 
-                if (!CheckBudgetNames()) return;
-                if (!CheckBudgetYear()) return;
+            if (dataset.Count < 1)
+            {
+                _messages.AddWarn("No budget entries found.");
+                return;
+            }
 
-                var dataset = new List<BudgetEntry>();
+            var school = School;
 
-                // Only the "dataset" member of the JSON is used. A deserialisation error is
-                // reported and leaves the dataset empty, which then ends the write with the "No
-                // budget entries" warning.
-                try
+            // Get nominals for the budget (must (unfortunately) as cost centre is a generic field, 
+            // not set by default and must be matched against the ledger with the nominal code
+            var nominals = _reader.GetNominalDictionary(school, true, null);
+
+            // Get cost centres for the budget - this is an account in Sage, so called a CC Account
+            var costCentres = _reader.GetCostCentreDictionary(false);
+
+            var missingBudgetCodes = new List<string>();
+            var missingCostCentres = new List<string>();
+            var mismatchedLedgers = new List<string>();
+            var melretixBudgetEntries = new List<MelretixBudgetEntry>();
+            var newTbEntries = new List<MelretixBudgetEntry>();
+
+            // Entries merged by budget code plus cost centre drive the validation and the
+            // profiled budget rows. The second merge, by budget code alone, produces the trial
+            // budget rows, which carry no cost centre split.
+            var mergedDataset = MergeBudgetEntries(dataset);
+            var unMergedDataset = MergeBudgetEntries(dataset, false);
+
+            var clearBudget = _settingsWrapper.Get<int?>("MELRETIX_clear_budget");
+            // A missing setting (null) is not equal to 0, so it clears the whole budget in the
+            // same way as any other non-zero value except 1.
+            if (clearBudget != (int) ClearBudget.None)
+            {
+                var finBrandNameClear = ConfigurationManager.AppSettings.Get("FinancialBrandName");
+
+                var year = _settingsWrapper.Get<int?>("MELRETIX_budget_year").GetValueOrDefault();
+                var logMessage = "Clearing " + allocatedBudgetName;
+                string yearCode = null;
+                if (clearBudget == (int) ClearBudget.YearOnly)
                 {
-                    var entries = JsonConvert.DeserializeObject<IDictionary<string, object>>(json);
-                    if (entries.ContainsKey("dataset"))
+                    // clear just one year not all of the profiled periods (periods could cross more than one year)
+                    int[] boundaries = Budget.financial_year_periods[year];
+                    DateTime dt = ConnectionManager.EpochToDateTime(boundaries[0]);
+                    yearCode = GetYearCode(dt);
+                    if (yearCode == null)
                     {
-                        dataset = JsonConvert.DeserializeObject<List<BudgetEntry>>(entries["dataset"].ToString());
-                    }
-                }
-                catch (Exception ex)
-                {
-                    _messages.AddError(ex.Message, ex);
-                }
-
-                if (dataset.Count < 1)
-                {
-                    _messages.AddWarn("No budget entries found.");
-                    return;
-                }
-
-                var school = School;
-
-                // Get nominals for the budget (must (unfortunately) as cost centre is a generic field, 
-                // not set by default and must be matched against the ledger with the nominal code
-                var nominals = _reader.GetNominalDictionary(school, true, null);
-
-                // Get cost centres for the budget - this is an account in Sage, so called a CC Account
-                var costCentres = _reader.GetCostCentreDictionary(false);
-
-                var missingBudgetCodes = new List<string>();
-                var missingCostCentres = new List<string>();
-                var mismatchedLedgers = new List<string>();
-                var melretixBudgetEntries = new List<MelretixBudgetEntry>();
-                var newTbEntries = new List<MelretixBudgetEntry>();
-
-                // Entries merged by budget code plus cost centre drive the validation and the
-                // profiled budget rows. The second merge, by budget code alone, produces the trial
-                // budget rows, which carry no cost centre split.
-                var mergedDataset = MergeBudgetEntries(dataset);
-                var unMergedDataset = MergeBudgetEntries(dataset, false);
-
-                var clearBudget = _settingsWrapper.Get<int?>("MELRETIX_clear_budget");
-                // A missing setting (null) is not equal to 0, so it clears the whole budget in the
-                // same way as any other non-zero value except 1.
-                if (clearBudget != (int) ClearBudget.None)
-                {
-                    var finBrandNameClear = ConfigurationManager.AppSettings.Get("FinancialBrandName");
-
-                    var year = _settingsWrapper.Get<int?>("MELRETIX_budget_year").GetValueOrDefault();
-                    var logMessage = "Clearing " + allocatedBudgetName;
-                    string yearCode = null;
-                    if (clearBudget == (int) ClearBudget.YearOnly)
-                    {
-                        // clear just one year not all of the profiled periods (periods could cross more than one year)
-                        int[] boundaries = Budget.financial_year_periods[year];
-                        DateTime dt = ConnectionManager.EpochToDateTime(boundaries[0]);
-                        yearCode = GetYearCode(dt);
-                        if (yearCode == null)
-                        {
-                            var fyDescr = Budget.GetFinancialYearDescription(year);
-                            _messages.AddWarn("Could not locate a valid year code in " + finBrandNameClear + " for " + fyDescr);
-                            return;
-                        }
-                        logMessage = logMessage + " for year " + yearCode;
-                    }
-                    else
-                    {
-                        logMessage += " for all periods";
-                    }
-
-                    if (_settingsWrapper.Get<bool>("MELRETIX_clear_only_budgetcode_filter") && school.HasBudgetCodeFilter())
-                    {
-                        logMessage += " (for nominals like " + school.GetNiceBudgetCodeFilter() + ")";
-                    }
-
-                    _messages.AddInfo(logMessage + "...");
-                    // The budget code filter is passed even when MELRETIX_clear_only_budgetcode_filter
-                    // is off. That option only changes the log message.
-                    if (!_writer.RemoveAllBudgetEntries(allocatedBudgetName, yearCode, school.budget_code_filter))
-                    {
-                        //error clearing existing entries
+                        var fyDescr = Budget.GetFinancialYearDescription(year);
+                        _messages.AddWarn("Could not locate a valid year code in " + finBrandNameClear + " for " + fyDescr);
                         return;
                     }
-                }
-
-                foreach (var item in mergedDataset)
-                {
-                    if (!nominals.ContainsKey(item.budget_code))
-                    {
-                        missingBudgetCodes.Add(item.budget_code);
-                    }
-                    else if (!costCentres.ContainsKey(item.cost_centre))
-                    {
-                        missingCostCentres.Add(item.cost_centre);
-                    }
-                    else
-                    {
-                        // A null ledger means the cost centre account does not exist in the
-                        // nominal's ledger.
-                        string budgetLedger = MelretixReader.DetermineLedgerForEntry(item, nominals, costCentres);
-                        if (budgetLedger == null)
-                        {
-                            string warningMessage = "Ledger mismatch: no account code " + item.cost_centre +
-                                " in ledger " + (nominals[item.budget_code]["ledger"]) +
-                                ". Please check your " + budgBrandName + " budget for items against budget code " +
-                                item.budget_code + " and cost centre " + item.cost_centre + ".";
-
-                            _log.Warn(warningMessage);
-                            mismatchedLedgers.Add(warningMessage);
-                        }
-                        else
-                        {
-                            foreach (var point in item.GetPoints())
-                            {
-                                var dateTime = ConnectionManager.EpochToDateTime(point.Timestamp);
-                                // Months without a year code are skipped silently here.
-                                // ValidYearAndMonth has already warned once for each month.
-                                if (!ValidYearAndMonth(dateTime.Year, dateTime.Month))
-                                {
-                                    continue;
-                                }
-                                melretixBudgetEntries.Add(NewMelretixBudgetEntryFromBudgetEntryPoint(item, point, budgetLedger));
-                            }
-                        }
-                    }
-                }
-
-                if (missingCostCentres.Count > 0 || missingBudgetCodes.Count > 0 || mismatchedLedgers.Count > 0)
-                {
-                    _messages.AddWarn("There were several problems synchronising:");
-
-                    foreach (var item in missingBudgetCodes)
-                    {
-                        _messages.AddWarn($"Nominal: Could not locate nominal code \"{item}\".");
-                    }
-                    foreach (var item in missingCostCentres)
-                    {
-                        _messages.AddWarn($"Cost centre: Could not locate cost centre \"{item}\".");
-                    }
-                    foreach (var item in mismatchedLedgers)
-                    {
-                        _messages.AddWarn(item);
-                    }
-                    _messages.AddWarn("No budget entries where changed.");
-
-                    return;
-                }
-
-                // No ledger check happens in this loop. It relies on the merged pass above having
-                // found no problems for the same codes.
-                foreach (var item in unMergedDataset)
-                {
-                    string budgetLedger = MelretixReader.DetermineLedgerForEntry(item, nominals, costCentres);
-                    foreach (var point in item.GetPoints())
-                    {
-                        var dateTime = ConnectionManager.EpochToDateTime(point.Timestamp);
-                        if (!ValidYearAndMonth(dateTime.Year, dateTime.Month))
-                        {
-                            continue;
-                        }
-                        newTbEntries.Add(NewMelretixBudgetEntryFromBudgetEntryPoint(item, point, budgetLedger));
-                    }
-                }
-
-
-                //load all existing profiled budget entries
-                var existingBudgetEntries = _reader.GetProfiledBudgetDictionary(allocatedBudgetName); //key is budget id
-                var keepBudgetDict = new Dictionary<int, MelretixBudgetEntry>();
-
-                //load all existing TB budget entries
-                var currentTbEntries = _reader.GetTrialBudgetDictionary(allocatedBudgetName); //key is budget id (_budget_td table)
-                var keepTbDict = new Dictionary<int, MelretixBudgetEntry>();
-
-                //scan for matching entries and ommit from DB changes (both profiled budget and tb)
-                for (int idx = 0; idx < melretixBudgetEntries.Count; ++idx)
-                {
-                    // Each new entry can match at most one existing row, and the first match wins.
-                    // Matched rows are moved into the keep dictionary, and both sides are set to
-                    // null so they are neither rewritten nor matched again. Entries left non-null
-                    // are passed to the writer as the ones still to be written.
-                    foreach (var key in existingBudgetEntries.Keys)
-                    {
-                        // The comparison includes the cost centre (true), whereas the trial budget
-                        // comparison below passes false.
-                        if (melretixBudgetEntries[idx].IsSameAs(existingBudgetEntries[key], true))
-                        {
-                            keepBudgetDict[key] = melretixBudgetEntries[idx];
-                            existingBudgetEntries[key] = null;
-                            melretixBudgetEntries[idx] = null;
-                            break;
-                        }
-                    }
-                }
-
-                for (int idx = 0; idx < newTbEntries.Count; ++idx)
-                {
-                    // The filter on null skips rows that were already claimed, so two identical
-                    // new entries cannot both keep the same existing row.
-                    foreach (var key in currentTbEntries.Keys
-                            .Where(id => currentTbEntries[id] != null)
-                            .Where(id => newTbEntries[idx].IsSameAs(currentTbEntries[id], false)))
-                    {
-                        keepTbDict[key] = newTbEntries[idx];
-                        currentTbEntries[key] = null;
-                        newTbEntries[idx] = null;
-                        break;
-                    }
-                }
-
-
-                // The writer returns a two-element array of added and updated counts. -1 in either
-                // position signals a database error.
-                int[] numUpdated = _writer.WriteBudgetEntries(allocatedBudgetName, keepBudgetDict, melretixBudgetEntries,
-                                                              keepTbDict, newTbEntries);
-                if (numUpdated[0] == -1 || numUpdated[1] == -1)
-                {
-                    _messages.AddWarn("An error occurred writing the budget to the database.");
+                    logMessage = logMessage + " for year " + yearCode;
                 }
                 else
                 {
-                    _messages.AddWarn($"Successfully added {numUpdated[0]} new budget entries and updated {numUpdated[1]} existing entries.");
+                    logMessage += " for all periods";
                 }
+
+                if (_settingsWrapper.Get<bool>("MELRETIX_clear_only_budgetcode_filter") && school.HasBudgetCodeFilter())
+                {
+                    logMessage += " (for nominals like " + school.GetNiceBudgetCodeFilter() + ")";
+                }
+
+                _messages.AddInfo(logMessage + "...");
+                // The budget code filter is passed even when MELRETIX_clear_only_budgetcode_filter
+                // is off. That option only changes the log message.
+                if (!_writer.RemoveAllBudgetEntries(allocatedBudgetName, yearCode, school.budget_code_filter))
+                {
+                    //error clearing existing entries
+                    return;
+                }
+            }
+
+            foreach (var item in mergedDataset)
+            {
+                if (!nominals.ContainsKey(item.budget_code))
+                {
+                    missingBudgetCodes.Add(item.budget_code);
+                }
+                else if (!costCentres.ContainsKey(item.cost_centre))
+                {
+                    missingCostCentres.Add(item.cost_centre);
+                }
+                else
+                {
+                    // A null ledger means the cost centre account does not exist in the
+                    // nominal's ledger.
+                    string budgetLedger = MelretixReader.DetermineLedgerForEntry(item, nominals, costCentres);
+                    if (budgetLedger == null)
+                    {
+                        string warningMessage = "Ledger mismatch: no account code " + item.cost_centre +
+                            " in ledger " + (nominals[item.budget_code]["ledger"]) +
+                            ". Please check your " + budgBrandName + " budget for items against budget code " +
+                            item.budget_code + " and cost centre " + item.cost_centre + ".";
+
+                        _log.Warn(warningMessage);
+                        mismatchedLedgers.Add(warningMessage);
+                    }
+                    else
+                    {
+                        foreach (var point in item.GetPoints())
+                        {
+                            var dateTime = ConnectionManager.EpochToDateTime(point.Timestamp);
+                            // Months without a year code are skipped silently here.
+                            // ValidYearAndMonth has already warned once for each month.
+                            if (!ValidYearAndMonth(dateTime.Year, dateTime.Month))
+                            {
+                                continue;
+                            }
+                            melretixBudgetEntries.Add(NewMelretixBudgetEntryFromBudgetEntryPoint(item, point, budgetLedger));
+                        }
+                    }
+                }
+            }
+
+            if (missingCostCentres.Count > 0 || missingBudgetCodes.Count > 0 || mismatchedLedgers.Count > 0)
+            {
+                _messages.AddWarn("There were several problems synchronising:");
+
+                foreach (var item in missingBudgetCodes)
+                {
+                    _messages.AddWarn($"Nominal: Could not locate nominal code \"{item}\".");
+                }
+                foreach (var item in missingCostCentres)
+                {
+                    _messages.AddWarn($"Cost centre: Could not locate cost centre \"{item}\".");
+                }
+                foreach (var item in mismatchedLedgers)
+                {
+                    _messages.AddWarn(item);
+                }
+                _messages.AddWarn("No budget entries where changed.");
+
+                return;
+            }
+
+            // No ledger check happens in this loop. It relies on the merged pass above having
+            // found no problems for the same codes.
+            foreach (var item in unMergedDataset)
+            {
+                string budgetLedger = MelretixReader.DetermineLedgerForEntry(item, nominals, costCentres);
+                foreach (var point in item.GetPoints())
+                {
+                    var dateTime = ConnectionManager.EpochToDateTime(point.Timestamp);
+                    if (!ValidYearAndMonth(dateTime.Year, dateTime.Month))
+                    {
+                        continue;
+                    }
+                    newTbEntries.Add(NewMelretixBudgetEntryFromBudgetEntryPoint(item, point, budgetLedger));
+                }
+            }
+
+
+            //load all existing profiled budget entries
+            var existingBudgetEntries = _reader.GetProfiledBudgetDictionary(allocatedBudgetName); //key is budget id
+            var keepBudgetDict = new Dictionary<int, MelretixBudgetEntry>();
+
+            //load all existing TB budget entries
+            var currentTbEntries = _reader.GetTrialBudgetDictionary(allocatedBudgetName); //key is budget id (_budget_td table)
+            var keepTbDict = new Dictionary<int, MelretixBudgetEntry>();
+
+            //scan for matching entries and ommit from DB changes (both profiled budget and tb)
+            for (int idx = 0; idx < melretixBudgetEntries.Count; ++idx)
+            {
+                // Each new entry can match at most one existing row, and the first match wins.
+                // Matched rows are moved into the keep dictionary, and both sides are set to
+                // null so they are neither rewritten nor matched again. Entries left non-null
+                // are passed to the writer as the ones still to be written.
+                foreach (var key in existingBudgetEntries.Keys)
+                {
+                    // The comparison includes the cost centre (true), whereas the trial budget
+                    // comparison below passes false.
+                    if (melretixBudgetEntries[idx].IsSameAs(existingBudgetEntries[key], true))
+                    {
+                        keepBudgetDict[key] = melretixBudgetEntries[idx];
+                        existingBudgetEntries[key] = null;
+                        melretixBudgetEntries[idx] = null;
+                        break;
+                    }
+                }
+            }
+
+            for (int idx = 0; idx < newTbEntries.Count; ++idx)
+            {
+                // The filter on null skips rows that were already claimed, so two identical
+                // new entries cannot both keep the same existing row.
+                foreach (var key in currentTbEntries.Keys
+                        .Where(id => currentTbEntries[id] != null)
+                        .Where(id => newTbEntries[idx].IsSameAs(currentTbEntries[id], false)))
+                {
+                    keepTbDict[key] = newTbEntries[idx];
+                    currentTbEntries[key] = null;
+                    newTbEntries[idx] = null;
+                    break;
+                }
+            }
+
+
+            // The writer returns a two-element array of added and updated counts. -1 in either
+            // position signals a database error.
+            int[] numUpdated = _writer.WriteBudgetEntries(allocatedBudgetName, keepBudgetDict, melretixBudgetEntries,
+                                                          keepTbDict, newTbEntries);
+            if (numUpdated[0] == -1 || numUpdated[1] == -1)
+            {
+                _messages.AddWarn("An error occurred writing the budget to the database.");
+            }
+            else
+            {
+                _messages.AddWarn($"Successfully added {numUpdated[0]} new budget entries and updated {numUpdated[1]} existing entries.");
             }
         }
 
